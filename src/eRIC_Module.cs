@@ -3,25 +3,27 @@ using System.IO.Ports;
 
 
 /// <summary>
-/// It has the same ReadFlash and WriteFlash signatures as eRICmodule, but each returns a fixed
-/// value.
+/// It has the same ReadFlash and WriteFlash signatures as eRICmodule, and hands both on to
+/// eRICmodule's over the same port.
 /// </summary>
 class eRIC_Module
 {
     private SerialPort Port;
+    private eRICmodule Module;
 
     public eRIC_Module(SerialPort thisPort)
     {
         Port = thisPort;
+        Module = new eRICmodule(thisPort, 0);
     }
 
     public unsafe int ReadFlash(uint Address, byte Count, byte* Buffer)
     {
-        return 0;
+        return Module.ReadFlash(Address, Count, Buffer);
     }
 
     public unsafe int WriteFlash(uint Address, byte Count, byte* Buffer)
     {
-        return 1;
+        return Module.WriteFlash(Address, Count, Buffer);
     }
 }

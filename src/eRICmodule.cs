@@ -215,6 +215,7 @@ internal partial class eRICmodule
     public void SetCarrier(int freq, int power)
     {
         frequency = (uint)freq;
+        SetPower(power);
         RadioSendCommand(53);
 
     }
@@ -257,11 +258,11 @@ internal partial class eRICmodule
     }
 
     /// <summary>
-    /// Does nothing.
+    /// Writes val into radio register 62, the transmitter's power entry.
     /// </summary>
     public void SetPower(int val)
     {
-
+        RadioRegWrite(62, (byte)val);
     }
 
     public void Transmit(string Message)
