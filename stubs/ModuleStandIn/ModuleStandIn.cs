@@ -77,13 +77,15 @@ public class ModuleStandIn
                 break;
             case 1:
                 int address = (p[1] << 8) | p[2];
-                for (int n = 3; n < p.Length; n++)
+                byte[] stored = new byte[p.Length - 3];
+                for (int n = 0; n < stored.Length; n++)
                 {
                     // Each pair comes swapped on the wire and is stored back in its own order.
-                    int swap = (n - 3) % 2 == 1 ? -1 : (n + 1 < p.Length ? 1 : 0);
-                    Flash[(address + n - 3) & 0xFFFF] = p[n + swap];
+                    int swap = n % 2 == 1 ? -1 : (n + 1 < stored.Length ? 1 : 0);
+                    stored[n] = p[n + 3 + swap];
+                    Flash[(address + n) & 0xFFFF] = stored[n];
                 }
-                Log.WriteLine("write flash at " + address.ToString("X4") + ": " + Hex(Flash, address, p.Length - 3));
+                Log.WriteLine("write flash at " + address.ToString("X4") + ": " + Hex(stored, 0, stored.Length));
                 Answer((byte)'A');
                 break;
             case 2:
