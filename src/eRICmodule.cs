@@ -1,5 +1,7 @@
 using System;
 using System.Threading;
+using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
@@ -112,6 +114,7 @@ internal partial class eRICmodule
     public bool EraseFlash(sbyte partition)
     {
         sbyte eResp = (sbyte)0;
+        int eEraseTimeout = 0;
         byte[] EraseCommand = new byte[10];
         do
         {
@@ -140,8 +143,8 @@ internal partial class eRICmodule
                 EraseCommand[5] = 1;
                 EraseCommand[6] = 2;
                 EraseCommand[7] = 3;
-                // The command is resent until 'A' arrives. A read failure counts as 'N', so it
-                // also causes a resend.
+                // The command is resent until 'A' arrives. A timeout counts as 'N', so it also
+                // causes a resend; after five timeouts the method gives up and returns false.
                 do
                 {
                     try
@@ -151,9 +154,14 @@ internal partial class eRICmodule
                         eResp = (sbyte)Port.ReadByte();
 
                     }
-                    catch (System.Exception)
+                    catch (System.TimeoutException)
                     {
                         eResp = (sbyte)'N';
+                        eEraseTimeout = eEraseTimeout + 1;
+                        if (eEraseTimeout > 4)
+                        {
+                            return false;
+                        }
                     }
                 } while (eResp != (sbyte)'A');
                 // TimeOut is never changed, so the outer loop always runs just once.
@@ -323,7 +331,7 @@ internal partial class eRICmodule
             catch (System.Exception e)
             {
                 //      'Should timeout here so suppress this timeout message
-                if (e.Message == "The operation has timed out.")
+                if (e is System.TimeoutException)
                 {
                     Thread.Sleep(10);
                     continue;
@@ -357,9 +365,8 @@ internal partial class eRICmodule
         catch (System.Exception e)
         {
 
-            // A timeout is told apart from other errors by its message text, so this check relies
-            // on the English framework message.
-            if (e.Message == "The operation has timed out.")
+            // A timeout is told apart from other errors by its exception type.
+            if (e is System.TimeoutException)
             {
                 Thread.Sleep(50);
             }
@@ -401,7 +408,7 @@ internal partial class eRICmodule
             catch (System.Exception e)
             {
                 //    'Should timeout here so suppress this timeout message
-                if (e.Message == "The operation has timed out.")
+                if (e is System.TimeoutException)
                 {
                     Thread.Sleep(50);
                     eFlashTimeout = eFlashTimeout + 1;
@@ -432,7 +439,7 @@ internal partial class eRICmodule
     {
         set
         {
-            my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", "root", "DB_PASSWORD", "er_programmer");
+            my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
             uint SerialNumber;
             uint fUncal;
 
@@ -446,13 +453,13 @@ internal partial class eRICmodule
     {
         set
         {
-            my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", "root", "DB_PASSWORD", "er_programmer");
+            my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
             double Result;
             uint SerialNumber;
 
             SerialNumber = this.SerialNumber;
             Result = value;
-            Logger.Update("eric4_module", "Power", Result.ToString(), "SN = '" + SerialNumber + "'");
+            Logger.Update("eric4_module", "Power", Result.ToString(CultureInfo.InvariantCulture), "SN = '" + SerialNumber + "'");
         }
     }
 
@@ -462,12 +469,12 @@ internal partial class eRICmodule
     /// </summary>
     public void StorePowerResults(double P1, double P2, double P3)
     {
-        my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", "root", "DB_PASSWORD", "er_programmer");
+        my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
         uint SerialNumber;
         uint LicenseKey;
         SerialNumber = this.SerialNumber;
         LicenseKey = this.LicenseKey;
-        Logger.Update("eric4_module", "Power,Harmonic2,Harmonic3,License", P1.ToString() + "," + P2.ToString() + "," + P3.ToString() + "," + LicenseKey.ToString(), "SN = '" + SerialNumber + "'");
+        Logger.Update("eric4_module", "Power,Harmonic2,Harmonic3,License", P1.ToString(CultureInfo.InvariantCulture) + "," + P2.ToString(CultureInfo.InvariantCulture) + "," + P3.ToString(CultureInfo.InvariantCulture) + "," + LicenseKey.ToString(), "SN = '" + SerialNumber + "'");
     }
 
     /// <summary>
@@ -622,7 +629,7 @@ internal partial class eRICmodule
         catch (System.Exception ex)
         {
             //      'Should timeout here so suppress this timeout message
-            if (ex.Message == "The operation has timed out.")
+            if (ex is System.TimeoutException)
             {
                 return 0;
             }

@@ -70,7 +70,7 @@ internal partial class eRICmodule
         catch (System.Exception ex)
         {
             //      'Should timeout here so suppress this timeout message
-            if (ex.Message == "The operation has timed out.")
+            if (ex is System.TimeoutException)
             {
                 return 0;
             }

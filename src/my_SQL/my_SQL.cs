@@ -64,6 +64,7 @@ namespace my_SQL
             catch (MySqlException e)
             {
                 mysqlerrorhandler(e);
+                throw;
             }
         }
 
@@ -168,6 +169,8 @@ namespace my_SQL
             }
             catch (MySql.Data.MySqlClient.MySqlException e)
             {
+                RowCount = 0;
+                currentRows = new DataRow[0];
                 mysqlerrorhandler(e);
             }
             return null;
@@ -180,12 +183,25 @@ namespace my_SQL
         public int Write(bool newRecord, string Tablename, string ColumnNames, string Values, string WHERE)
         {
             string strng;
-            if (newRecord == true)
-                strng = "INSERT INTO " + Tablename + "(" + ColumnNames + ") VALUES (" + Values + ") ";
-            else
-                strng = "REPLACE INTO " + Tablename + "(" + ColumnNames + ") VALUES (" + Values + ") ";
+            string Valueses = null;
+            string[] valueArray = Values.Split(',');
+            MySqlCommand cmd = new MySqlCommand();
 
-            MySqlCommand cmd = new MySqlCommand(strng, myConn);
+            for (int ijk = 0; ijk < valueArray.Length; ijk++)
+            {
+                string paramName = "@value" + ijk;
+                Valueses = Valueses + paramName;
+                cmd.Parameters.AddWithValue(paramName, valueArray[ijk]);
+                if (ijk != valueArray.Length - 1)
+                    Valueses = Valueses + ",";
+            }
+            if (newRecord == true)
+                strng = "INSERT INTO " + Tablename + "(" + ColumnNames + ") VALUES (" + Valueses + ") ";
+            else
+                strng = "REPLACE INTO " + Tablename + "(" + ColumnNames + ") VALUES (" + Valueses + ") ";
+
+            cmd.CommandText = strng;
+            cmd.Connection = myConn;
             return cmd.ExecuteNonQuery();
         }
 

@@ -1,11 +1,15 @@
 using System;
+using System.Configuration;
+using System.Globalization;
 using System.IO.Ports;
+using System.Threading;
 using Xunit;
 
 // Against the MariaDB that start-db.sh starts, with the schema src/er_programmer.sql.
 public class DatabaseJobTests : IDisposable
 {
-    private readonly my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", "root", "DB_PASSWORD", "er_programmer");
+    private readonly my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"],
+        ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
 
     public void Dispose()
     {
@@ -34,12 +38,24 @@ public class DatabaseJobTests : IDisposable
         Assert.Equal(DateTime.Today, ((DateTime)Column("Date_Last_Test", 9001)).Date);
     }
 
-    [Fact]
-    public void PowerResultSetsThePower()
+    // The figures reach the database as the same numbers where the decimal mark is a comma.
+    [Theory]
+    [InlineData("en-US")]
+    [InlineData("de-DE")]
+    public void PowerResultSetsThePower(string culture)
     {
-        eRICmodule module = ModuleWithRow(9002);
-        module.PowerResult = 10.5;
-        Assert.Equal(10.5, Column("Power", 9002));
+        CultureInfo Before = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            eRICmodule module = ModuleWithRow(9002);
+            module.PowerResult = 10.5;
+            Assert.Equal(10.5, Column("Power", 9002));
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = Before;
+        }
     }
 
     [Fact]
@@ -62,10 +78,11 @@ public class DatabaseJobTests : IDisposable
         Logger.Update("eric4_module", "Power,Harmonic2", "3.5,-30", "SN = 9102");
         Assert.Equal(1, Logger.Write(true, "eric4_module", "SN, Power", "9103, 4.5", ""));
         Assert.Equal(2, Logger.Write(false, "eric4_module", "SN, Power", "9103, 5.5", ""));
+        Assert.Equal(1, Logger.Write(true, "eric4_module", "SN, Date_Last_Test", "9104," + Logger.DateTime(), ""));
         Logger.Delete("eric4_module", "SN = 9101");
 
         Logger.Query("SN, Power, Harmonic2", "eric4_module", "SN >= 9101 AND SN <= 9104", "SN");
-        Assert.Equal(2, Logger.RowCount);
+        Assert.Equal(3, Logger.RowCount);
         Assert.Equal(new object[] { 9102u, 3.5, -30.0, 9103u, 5.5, DBNull.Value },
             new[] { Logger.GetValue(0, 0), Logger.GetValue(1, 0), Logger.GetValue(2, 0),
                 Logger.GetValue(0, 1), Logger.GetValue(1, 1), Logger.GetValue(2, 1) });

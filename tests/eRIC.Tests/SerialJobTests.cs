@@ -1,3 +1,5 @@
+using System;
+using System.IO.Ports;
 using System.Linq;
 using Xunit;
 
@@ -109,6 +111,8 @@ public class SerialJobTests : IClassFixture<ModuleLine>
             }
             Assert.False(silent.Module.EraseEEPROM());
             Assert.Equal(-1, silent.Module.EnterFlashMode());
+            Assert.False(silent.Module.EraseFlash(2));
         }
+        Assert.Throws<ApplicationException>(() => new eRICmodule(new SerialPort(), 0).EraseFlash(2));
     }
 }
