@@ -312,14 +312,15 @@ internal partial class eRICmodule
     {
         byte[] TX = new byte[15];
         int RESP = 0;
+        int eRunTimeout = 0;
 
         TX[0] = (byte)6;
         TX[1] = (byte)1;
         TX[2] = (byte)15;
         // The checksum is 6+1+15 = 22, and 256-22 = 234.
         TX[3] = (byte)234;
-        // The command is resent until the module answers 65 ('A'). Only timeouts are retried; any
-        // other error closes the port and is rethrown.
+        // The command is resent until the module answers 65 ('A'). Only timeouts are retried; the
+        // fifth timeout, like any other error, closes the port and is rethrown.
         do
         {
             try
@@ -331,8 +332,9 @@ internal partial class eRICmodule
             catch (System.Exception e)
             {
                 //      'Should timeout here so suppress this timeout message
-                if (e is System.TimeoutException)
+                if (e is System.TimeoutException && eRunTimeout < 4)
                 {
+                    eRunTimeout = eRunTimeout + 1;
                     Thread.Sleep(10);
                     continue;
                 }

@@ -112,6 +112,7 @@ public class SerialJobTests : IClassFixture<ModuleLine>
             Assert.False(silent.Module.EraseEEPROM());
             Assert.Equal(-1, silent.Module.EnterFlashMode());
             Assert.False(silent.Module.EraseFlash(2));
+            Assert.Throws<ApplicationException>(() => silent.Module.RunAppCode());
         }
         Assert.Throws<ApplicationException>(() => new eRICmodule(new SerialPort(), 0).EraseFlash(2));
     }
