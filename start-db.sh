@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts the real MariaDB that the program records test results in: mariadbd on
-# 127.0.0.1 port 3307 with its data in /tmp/eric-db, root with the password the code uses, the
-# schema src/er_programmer.sql loaded, and the name db.example pointed at this machine.
+# 127.0.0.1 port 3307 with its data in /tmp/eric-db, root with the password src/App.config
+# names, the schema src/er_programmer.sql loaded, and the name db.example pointed at this machine.
 # Running it again does no harm.
 set -e
 cd "$(dirname "$0")"
