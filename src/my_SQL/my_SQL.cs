@@ -16,7 +16,7 @@ namespace my_SQL
         private string _ServerName, _Port, _User, _Password, _Database;
         public int RowCount, ColumnCount;
 
-        private void kul() 
+        private void CloseConnection()
         {
             myConn.Close();
         }
@@ -48,9 +48,8 @@ namespace my_SQL
         {
             try
             {
-                MySqlConnection myConn = new MySqlConnection("Data Source = " + Server +
+                myConn = new MySqlConnection("Data Source = " + Server +
                     ";Port = " + Port + ";uid = " + User + ";password = " + Password + ";database = " + Database + "");
-                this.myConn = myConn;
 
                 myConn.Open();
 
@@ -158,9 +157,7 @@ namespace my_SQL
                 dt = new DataTable();
                 da.Fill(dt);
 
-                string filter = "", sort = "";
-                DataRow[] currentRows = dt.Select(filter, sort, DataViewRowState.CurrentRows);
-                this.currentRows = currentRows;
+                currentRows = dt.Select("", "", DataViewRowState.CurrentRows);
 
                 RowCount = currentRows.Length;
                 ColumnCount = dt.Columns.Count;
@@ -211,8 +208,7 @@ namespace my_SQL
             DataTable dt = new DataTable();
             da.Fill(dt);
 
-            string filter = "", sort = "";
-            DataRow[] currentRows = dt.Select(filter, sort, DataViewRowState.CurrentRows);
+            DataRow[] currentRows = dt.Select("", "", DataViewRowState.CurrentRows);
             return currentRows[0].ItemArray[0] + " " + currentRows[0].ItemArray[1];
         }
 
@@ -222,9 +218,9 @@ namespace my_SQL
         }
 
 
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 myConn.Close();
             }
