@@ -361,7 +361,7 @@ internal partial class eRICmodule
         {
             Port.Write(TX, 0, 4);
             Port.ReadTimeout = 100;
-            int RESP = Port.ReadByte();
+            Port.ReadByte();
 
         }
         catch (System.Exception e)
@@ -442,12 +442,7 @@ internal partial class eRICmodule
         set
         {
             my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
-            uint SerialNumber;
-            uint fUncal;
-
-            SerialNumber = this.SerialNumber;
-            fUncal = value;
-            Logger.Update("eric4_module", "F_UNCAL, Date_Last_Test", fUncal.ToString() + "," + Logger.DateTime(), "SN = '" + SerialNumber + "'");
+            Logger.Update("eric4_module", "F_UNCAL, Date_Last_Test", value.ToString() + "," + Logger.DateTime(), "SN = '" + SerialNumber + "'");
         }
     }
 
@@ -456,12 +451,7 @@ internal partial class eRICmodule
         set
         {
             my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
-            double Result;
-            uint SerialNumber;
-
-            SerialNumber = this.SerialNumber;
-            Result = value;
-            Logger.Update("eric4_module", "Power", Result.ToString(CultureInfo.InvariantCulture), "SN = '" + SerialNumber + "'");
+            Logger.Update("eric4_module", "Power", value.ToString(CultureInfo.InvariantCulture), "SN = '" + SerialNumber + "'");
         }
     }
 
@@ -472,10 +462,6 @@ internal partial class eRICmodule
     public void StorePowerResults(double P1, double P2, double P3)
     {
         my_SQL.my_SQL Logger = new my_SQL.my_SQL("db.example", "3307", ConfigurationManager.AppSettings["DatabaseUser"], ConfigurationManager.AppSettings["DatabasePassword"], "er_programmer");
-        uint SerialNumber;
-        uint LicenseKey;
-        SerialNumber = this.SerialNumber;
-        LicenseKey = this.LicenseKey;
         Logger.Update("eric4_module", "Power,Harmonic2,Harmonic3,License", P1.ToString(CultureInfo.InvariantCulture) + "," + P2.ToString(CultureInfo.InvariantCulture) + "," + P3.ToString(CultureInfo.InvariantCulture) + "," + LicenseKey.ToString(), "SN = '" + SerialNumber + "'");
     }
 
@@ -621,8 +607,7 @@ internal partial class eRICmodule
             // close the port and rethrow.
             do
             {
-                eResp = 0;
-                CheckSum = WriteToSerialPort(TX, 0, Tor);
+                WriteToSerialPort(TX, 0, Tor);
                 Port.ReadTimeout = 100;
                 eResp = Port.ReadByte();
             } while (eResp != 65);
