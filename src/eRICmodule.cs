@@ -113,7 +113,7 @@ internal partial class eRICmodule
     /// </summary>
     public bool EraseFlash(sbyte partition)
     {
-        sbyte eResp = (sbyte)0;
+        sbyte eResp = 0;
         int eEraseTimeout = 0;
         byte[] EraseCommand = new byte[10];
         do
@@ -485,19 +485,19 @@ internal partial class eRICmodule
             TX[2] = (byte)0;
             TX[3] = (byte)(Address >> 8);            // 'Address or 0
             TX[4] = (byte)(Address & 0xff);                //     'Address or 0
-            TX[5] = (byte)(Count);          // 'Address or 0
+            TX[5] = Count;
             TX[6] = (byte)0;
 
             for (int n = 0;
              n <= 6 - 1;
              n++)
             {
-                TX[6] = (byte)((uint)(TX[n]) + (uint)TX[6]);
+                TX[6] = (byte)(TX[n] + TX[6]);
             }
             // This makes the seven command bytes sum to zero modulo 256.
             TX[6] = (byte)(256 - TX[6]);
 
-            CheckSum = (byte)0;
+            CheckSum = 0;
             Port.Write(TX, 0, 7);
             while ((Port.BytesToWrite != 0))
             {
@@ -514,7 +514,7 @@ internal partial class eRICmodule
                 {
                     *(Buffer + i) = RespChar;
                 }
-                CheckSum = (byte)((uint)RespChar + CheckSum);
+                CheckSum = (byte)(RespChar + CheckSum);
                 i = i + 1;
             } while (true);
         }
@@ -575,15 +575,15 @@ internal partial class eRICmodule
             {
                 if (k > 1)
                 {
-                    TX[i + 6] = (byte)(*(Buffer + i));
-                    TX[j] = (byte)(*(Buffer + i + 1));
+                    TX[i + 6] = *(Buffer + i);
+                    TX[j] = *(Buffer + i + 1);
                     i = i + 1;
                     k = k - 1;
                     j = j + 1;
                 }
                 else
                 {
-                    TX[j] = (byte)(*(Buffer + i));
+                    TX[j] = *(Buffer + i);
                 }
                 i = i + 1;
                 k = k - 1;

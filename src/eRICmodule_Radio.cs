@@ -54,7 +54,7 @@ internal partial class eRICmodule
 
         for (int n = 0; n <= Last - 1; n++)
         {
-            TX[Last] = (byte)((uint)(TX[n]) + (uint)TX[Last]);
+            TX[Last] = (byte)(TX[n] + TX[Last]);
         }
         TX[Last] = (byte)(256 - TX[Last]);
         try
