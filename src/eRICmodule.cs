@@ -284,7 +284,7 @@ internal partial class eRICmodule
     public unsafe void Transmit(sbyte* Message, int length)
     {
         int i;
-        byte[] Test = new byte[256];
+        byte[] Data = new byte[256];
 
         i = 0;
 
@@ -292,20 +292,20 @@ internal partial class eRICmodule
         {
             do
             {
-                Test[i] = (byte)(*(Message + i));
+                Data[i] = (byte)(*(Message + i));
                 i = i + 1;
             } while (i < length);
         }
-        Port.Write(Test, 0, length);
+        Port.Write(Data, 0, length);
     }
 
     public void Transmit(byte Message)
     {
-        byte[] test = new byte[3];
+        byte[] Data = new byte[3];
 
-        test[0] = Message;
+        Data[0] = Message;
 
-        Port.Write(test, 0, 1);
+        Port.Write(Data, 0, 1);
     }
 
     public void RunAppCode()
@@ -544,9 +544,9 @@ internal partial class eRICmodule
     {
         byte[] TX;
         int i, j, k;
-        int Tor;
+        int FrameLength;
         int eResp;
-        int CheckSum;
+        int CheckSumIndex;
 
         // Nothing is sent for an empty write.
         if (Count == 0)
@@ -556,8 +556,8 @@ internal partial class eRICmodule
 
 
         // The frame is 5 header bytes, Count data bytes and 1 checksum byte.
-        Tor = Count + 6;
-        TX = new byte[Tor];
+        FrameLength = Count + 6;
+        TX = new byte[FrameLength];
 
         TX[0] = (byte)1;
         TX[1] = (byte)(Count + 3);
@@ -594,20 +594,20 @@ internal partial class eRICmodule
         int n = 0;
         // When the loop ends, i equals Count, so the checksum sits at Count+5, the last byte of
         // the frame.
-        CheckSum = i + 5;
-        while ((n < CheckSum))
+        CheckSumIndex = i + 5;
+        while ((n < CheckSumIndex))
         {
-            TX[CheckSum] = (byte)(TX[CheckSum] + TX[n]);
+            TX[CheckSumIndex] = (byte)(TX[CheckSumIndex] + TX[n]);
             n = n + 1;
         }
-        TX[CheckSum] = (byte)(256 - TX[CheckSum]);
+        TX[CheckSumIndex] = (byte)(256 - TX[CheckSumIndex]);
         try
         {
             // The frame is resent until 'A' (65) comes back. A timeout returns 0, and other errors
             // close the port and rethrow.
             do
             {
-                WriteToSerialPort(TX, 0, Tor);
+                WriteToSerialPort(TX, 0, FrameLength);
                 Port.ReadTimeout = 100;
                 eResp = Port.ReadByte();
             } while (eResp != 65);
